@@ -1,0 +1,73 @@
+using System;
+using Apewer;
+
+
+namespace BraviRio.Local
+{
+    public class Config
+    {
+        public static int WebPort { get { return _web_port; } set { _web_port = value; } }
+        static int _web_port = 800;
+
+        static Instance[] Instances { get; set; }
+        static ConfigFile _config = null;
+
+        public static ConfigFile LoadConfig()
+        {
+            var path = StorageUtility.CombinePath(RuntimeUtility.ApplicationPath, "Config.json");
+            if (StorageUtility.FileExists(path))
+            {
+                var text = Json.From(StorageUtility.ReadFile(path).Text()).Object<ConfigFile>();
+                if (text != null) { _config = text; return text; }
+            }
+
+            IsFirstRun = true;
+            var none = new ConfigFile() { Server = new Server(), Instances = new Instance[0], };
+            Save(none);
+            return none;
+        }
+        public static void Save(ConfigFile config)
+        {
+            if (config == null) return;
+            foreach (var i in config.Instances)
+                if (i.Database.IsEmpty() || i.Database.IsNull() || i.Database != config.Server.DataBase)
+                    i.Database = config.Server.DataBase;
+            var json = Json.From(config, false, -1, false).Camel().ToString(true).Bytes();
+            StorageUtility.WriteFile(StorageUtility.CombinePath(RuntimeUtility.ApplicationPath, "Config.json"), false, json);
+            StorageUtility.WriteFile(StorageUtility.CombinePath(RuntimeUtility.ApplicationPath, $"Config-{System.Reflection.Assembly.GetEntryAssembly().GetName().Version}.json"), false, json);
+            _config = config;
+        }
+
+        public static void SaveLogin(string username, string password)
+        {
+            if (password.NotEmpty())
+            {
+                password = password.Bytes().Base64();
+            }
+            var json = Json.NewObject();
+            json["username"] = username ?? "";
+            json["password"] = password ?? "";
+            var bytes = json.ToString(true).Bytes();
+            StorageUtility.WriteFile(StorageUtility.CombinePath(RuntimeUtility.ApplicationPath, "Login.json"), bytes);
+        }
+        public static bool ReadLogin(out string username, out string password)
+        {
+            var json = Json.From(StorageUtility.ReadFile(StorageUtility.CombinePath(RuntimeUtility.ApplicationPath, "Login.json")).Text());
+            if (json)
+            {
+                username = json["username"] ?? "";
+                password = json["password"] ?? "";
+                if (password.NotEmpty())
+                {
+                    password = password.Base64().Text();
+                }
+                return username.NotEmpty() && password.NotEmpty();
+            }
+            username = "";
+            password = "";
+            return false;
+        }
+
+        public static bool IsFirstRun { get; private set; } = false;
+    }
+}
