@@ -5,8 +5,8 @@ using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using Apewer;
-using Apewer.Internals;
 using Apewer.WinForm;
+using MenuItem = Apewer.WinForm.MenuItem;
 
 namespace BraviRio
 {
@@ -69,7 +69,7 @@ namespace BraviRio
         public static void ShowTip(string text, string title)
         {
             if (Tray == null) return;
-            Tray.ShowTip(title, text, ToolTipIcon.None);
+            Tray.ShowTip(text, title, ToolTipIcon.None);
         }
 
         private static void Main(string[] args)
@@ -79,12 +79,14 @@ namespace BraviRio
 
             Local.Lang.Load();
 
-            if (Environment.UserInteractive)
+            // Mono 的 UserInteractive 总是 false：有桌面（DISPLAY）时也按交互方式运行。
+            if (Environment.UserInteractive || Environment.GetEnvironmentVariable("DISPLAY").NotEmpty())
             {
                 // 显示系统托盘。
                 Tray.Run(tray =>
                 {
                     Tray = tray;
+                    BraviRio.Local.WinTray.Instance = tray;
                     tray.SetIcon(Tray.GetExeIcon());
                     SetTrayMenu();
 

@@ -18,7 +18,7 @@ namespace BraviRio.Local
     {
 
         private static Tray _tray;
-        public static Tray Instance => _tray;
+        public static Tray Instance { get { return _tray; } internal set { _tray = value; } }
 
         /// <summary>
         /// 生成菜单目录。

@@ -1,8 +1,6 @@
 using System;
 using System.Windows.Forms;
 using Apewer;
-using Apewer.Net;
-using Apewer.Text;
 using Apewer.Web;
 using Local = BraviRio.Local;
 

@@ -1,7 +1,5 @@
 using System;
 using Apewer;
-using Apewer.Extensions;
-using Apewer.Metadata;
 using Apewer.Web;
 using Local = BraviRio.Local;
 

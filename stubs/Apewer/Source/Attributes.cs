@@ -1,0 +1,35 @@
+// Stands in for the Apewer library: the table and column attributes of Apewer.Source.
+using System;
+
+namespace Apewer.Source
+{
+
+    /// <summary>标记记录类；SqlClient.Insert 由调用者指定表名。</summary>
+    [AttributeUsage(AttributeTargets.Class, Inherited = false)]
+    public sealed class TableAttribute : Attribute
+    {
+    }
+
+    /// <summary>标记写入数据库的属性。</summary>
+    [AttributeUsage(AttributeTargets.Property, Inherited = false)]
+    public sealed class ColumnAttribute : Attribute
+    {
+
+        public ColumnType Type { get; }
+
+        public int Length { get; }
+
+        public ColumnAttribute(ColumnType type, int length)
+        {
+            Type = type;
+            Length = length;
+        }
+
+    }
+
+    public enum ColumnType
+    {
+        VARWCHAR
+    }
+
+}
