@@ -36,18 +36,9 @@ CREATE TABLE IF NOT EXISTS mes_level2_iface.iv (
     ipm DECIMAL(18, 4)
 );
 
-CREATE TABLE IF NOT EXISTS mes_level2_iface.iv_hist (
-    aiid INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
-    serial_nbr VARCHAR(191) NOT NULL,
-    wks_id VARCHAR(191),
-    power_grade DECIMAL(18, 2),
-    wks_visit_date DATETIME(3),
-    pmax DECIMAL(18, 4),
-    voc DECIMAL(18, 4),
-    isc DECIMAL(18, 4),
-    vpm DECIMAL(18, 4),
-    ipm DECIMAL(18, 4)
-);
+-- iv_hist: the columns of iv, numbered by aiid.
+CREATE TABLE IF NOT EXISTS mes_level2_iface.iv_hist LIKE mes_level2_iface.iv;
+ALTER TABLE mes_level2_iface.iv_hist ADD COLUMN IF NOT EXISTS aiid INT NOT NULL AUTO_INCREMENT PRIMARY KEY FIRST;
 
 CREATE TABLE IF NOT EXISTS mes_level2_iface.el_hist (
     aiid INT NOT NULL AUTO_INCREMENT PRIMARY KEY,

@@ -159,6 +159,33 @@ namespace BraviRio.Tests
         }
 
         [Fact]
+        public void PayloadWindowShowsHidesAndCloses()
+        {
+            // 与 Program.Main 一样把托盘交给 WinTray。
+            var ready = new System.Threading.ManualResetEventSlim();
+            new System.Threading.Thread(() => Apewer.WinForm.Tray.Run(tray => { WinTray.Instance = tray; ready.Set(); })) { IsBackground = true }.Start();
+            Assert.True(ready.Wait(10000));
+            try
+            {
+                var payload = new Payload(new Instance { WksId = "T-WIN" });
+                Func<System.Windows.Forms.Form> form = () => (System.Windows.Forms.Form)typeof(Payload).GetField("_form", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(payload);
+                payload.ShowFloatForm();
+                Mes.Wait(() => form()?.Visible == true);
+                var message = (System.Windows.Forms.Label)form().GetType().GetField("_msg_label", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form());
+                Assert.Equal("未配置数据库地址。", message.Text);
+                payload.HideFloatForm();
+                Mes.Wait(() => !form().Visible);
+                payload.Dispose();
+                Mes.Wait(() => form().IsDisposed);
+            }
+            finally
+            {
+                WinTray.Instance.Exit();
+                WinTray.Instance = null;
+            }
+        }
+
+        [Fact]
         public void PayloadReportsSettingsThatAreMissing()
         {
             var instance = new Instance { WksId = "T-CFG", Database = Mes.Address, ImageDir = "/nonexistent/images" };

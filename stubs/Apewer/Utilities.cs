@@ -83,6 +83,7 @@ namespace Apewer
             var thread = new Thread(() =>
             {
                 try { action?.Invoke(); }
+                catch (ThreadAbortException) { }
                 catch (Exception ex) { Logger.Write("RuntimeUtility", "InBackground", ex.GetType().Name, ex.Message); }
             });
             thread.IsBackground = true;

@@ -22,7 +22,7 @@ namespace Apewer.WinForm
             {
                 var tray = new Tray();
                 tray._form = new Form();
-                tray._form.CreateControl();
+                // 创建窗口句柄，以便其它线程通过它在 UI 线程上执行。
                 var handle = tray._form.Handle;
                 tray._icon = new NotifyIcon { Icon = GetExeIcon(), Text = Application.ProductName, Visible = true };
                 initializer?.Invoke(tray);
