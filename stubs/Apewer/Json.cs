@@ -40,7 +40,6 @@ namespace Apewer
         public static Json From(object entity, bool lowerCase, int depth, bool withNull)
         {
             if (entity == null) return new Json(null);
-            if (entity is Json json) return json;
             var serializer = JsonSerializer.CreateDefault(new JsonSerializerSettings { NullValueHandling = withNull ? NullValueHandling.Include : NullValueHandling.Ignore });
             var token = JToken.FromObject(entity, serializer);
             return new Json(lowerCase ? Rename(token, name => name.ToLowerInvariant()) : token);

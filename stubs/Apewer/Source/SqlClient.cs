@@ -126,7 +126,7 @@ namespace Apewer.Source
                             }
                         }
                     }
-                    else result.Affected = command.ExecuteNonQuery();
+                    else command.ExecuteNonQuery();
                 }
                 result.Success = true;
             }
@@ -164,7 +164,6 @@ namespace Apewer.Source
 
         internal string[] Columns { get; set; } = new string[0];
         internal List<object[]> Values { get; } = new List<object[]>();
-        internal int Affected { get; set; }
 
         public bool Success { get; internal set; }
 
