@@ -14,7 +14,7 @@ namespace BraviRio.Local
 
         Instance _instance;
         L8DB _server;
-        MonitorForm _form;
+        volatile MonitorForm _form;     // 在 UI 线程上创建，后台线程读取。
         Action<MonitorForm> _latest;    // 最近一条提示，悬浮窗创建后补显示。
         volatile bool _disposed = false;
 

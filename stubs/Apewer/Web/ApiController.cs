@@ -1,7 +1,6 @@
 // Stands in for the Apewer library: Apewer.Web.ApiController with its request and response.
 using System;
 using System.Net;
-using Newtonsoft.Json.Linq;
 
 namespace Apewer.Web
 {
@@ -31,7 +30,7 @@ namespace Apewer.Web
         /// <summary>请求正文作为 JSON。</summary>
         public Json Data => Json.From(Body);
 
-        /// <summary>依次从查询字符串、表单正文和 JSON 正文的顶层属性中取参数。</summary>
+        /// <summary>依次从查询字符串、JSON 正文的顶层属性和表单正文中取参数。</summary>
         public string Parameter(string name)
         {
             var value = Field(Query, name);
