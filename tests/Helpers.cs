@@ -117,6 +117,12 @@ namespace BraviRio.Tests
         public void Start(string host = "mono", string arguments = "BraviRio.exe", bool display = true)
         {
             var info = new ProcessStartInfo(host, arguments) { WorkingDirectory = Dir, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            // 记录程序交给 xdg-open 的地址，不打开浏览器。
+            var opener = Path.Combine(Dir, "opener");
+            Directory.CreateDirectory(opener);
+            System.IO.File.WriteAllText(Path.Combine(opener, "xdg-open"), "#!/bin/sh\necho \"$1\" >> \"$(dirname \"$0\")/opened\"\n");
+            Process.Start("chmod", "+x " + Path.Combine(opener, "xdg-open")).WaitForExit();
+            info.EnvironmentVariables["PATH"] = opener + ":" + info.EnvironmentVariables["PATH"];
             if (!display) info.EnvironmentVariables.Remove("DISPLAY");
             var before = Log.Length;
             Process = Process.Start(info);

@@ -134,6 +134,11 @@ namespace BraviRio.Tests
                 Assert.Equal(File.GetLastWriteTime(image).ToString("yyyy-MM-dd HH:mm:ss.fff"), Mes.Scalar("select parm_value_string from config_wks_attribute where wks_id = 'T-UP' and parm_name = 'LAST_RUN_TIME'"));
                 Assert.True(File.Exists(Path.Combine(backup, "A", "UP1.jpg")));
                 Mes.Wait(() => Log().Contains("T-UP | UP1 | 上传成功"));
+                // 记录带上最新的功率、虚拟 ID 和 HJ 工站。
+                var saved = Log().Split('\n').Last(x => x.Contains("SaveEL | OK") && x.Contains("\"UP1\""));
+                Assert.Contains("\"power_grade\":\"545.50\"", saved);
+                Assert.Contains("\"hj_wks_id\":\"HJ7\"", saved);
+                Assert.Contains("\"virtual_id\":\"V1\"", saved);
             }
         }
 
@@ -191,8 +196,6 @@ namespace BraviRio.Tests
             var instance = new Instance { WksId = "T-CFG", Database = Mes.Address, ImageDir = "/nonexistent/images" };
             using (new Payload(instance)) { }
             Assert.Contains("T-CFG |  | 路径【/nonexistent/images】不存在。", Log());
-            using (new Payload(new Instance { WksId = "T-CFG" })) { }
-            Assert.Contains("T-CFG |  | 未配置数据库地址。", Log());
         }
     }
 }

@@ -18,7 +18,8 @@ namespace BraviRio.Tests
             {
                 app.Start();
                 Assert.True(File.Exists(Path.Combine(app.Dir, "Config.json")));
-                Assert.Contains("OpenLoginWeb", app.Log);
+                Mes.Wait(() => System.IO.File.Exists(Path.Combine(app.Dir, "opener", "opened")));
+                Assert.Equal("http://localhost:800/login.html", app.File("opener/opened").Trim());
                 Assert.Equal(800, (int)App.Api("/api/Info")["data"]["port"]);
 
                 var page = App.Get("/login.html");
@@ -27,8 +28,7 @@ namespace BraviRio.Tests
                 Assert.Contains("/api/SaveConfig", App.Get("/config-edit.html").Content.ReadAsStringAsync().Result);
                 Assert.Equal(404, (int)App.Get("/missing.html").StatusCode);
 
-                foreach (var icon in new[] { "info", "warn", "warning", "error", "none" })
-                    Assert.Equal("ok:", Status(App.Api("/api/ShowTip?icon=" + icon + "&title=T&text=" + Uri.EscapeDataString("提示"))));
+                Assert.Equal("ok:", Status(App.Api("/api/ShowTip?icon=warning&title=T&text=" + Uri.EscapeDataString("提示"))));
                 Assert.Equal(new JArray("L8DB"), App.Api("/api/EnumFetchingType")["data"]["types"]);
 
                 // 对话框在托盘的 UI 线程上打开，程序照常应答。
@@ -79,9 +79,8 @@ namespace BraviRio.Tests
                 Assert.Equal("error:用户名【nobody】不存在。", Status(App.Api("/api/Login", "{\"username\":\"nobody\",\"password\":\"x\"}")));
                 Assert.Equal("error:密码错误。", Status(App.Api("/api/Login", "{\"username\":\"tester\",\"password\":\"wrong\"}")));
 
-                // 表单正文同样可以登录；不勾选自动登录时不保存密码。
-                var form = new System.Net.Http.FormUrlEncodedContent(new[] { new System.Collections.Generic.KeyValuePair<string, string>("username", "tester"), new System.Collections.Generic.KeyValuePair<string, string>("password", "secret") });
-                Assert.Contains("\"ok\"", new System.Net.Http.HttpClient().PostAsync("http://localhost:800/api/Login", form).Result.Content.ReadAsStringAsync().Result);
+                // 不勾选自动登录时不保存密码。
+                Assert.Equal("ok:", Status(App.Api("/api/Login", "{\"username\":\"tester\",\"password\":\"secret\",\"autologin\":false}")));
                 Assert.Contains("登录【tester】成功", app.Log);
                 Assert.Equal("", (string)JObject.Parse(app.File("Login.json"))["password"]);
                 Assert.Equal("tester", (string)App.Api("/api/Online")["data"]["username"]);

@@ -56,12 +56,10 @@ namespace Apewer
             }
         }
 
-        /// <param name="readOnly">只读打开，允许其它进程同时读写。</param>
+        /// <summary>只读打开，允许其它进程同时读写；调用者只以只读方式打开。</summary>
         public static Stream OpenFile(string path, bool readOnly)
         {
-            return readOnly
-                ? new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)
-                : new FileStream(path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.Read);
+            return new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
         }
 
     }
@@ -91,10 +89,9 @@ namespace Apewer
             return thread;
         }
 
-        /// <param name="flush">释放流之前先刷新。</param>
+        /// <summary>释放对象；调用者不要求先刷新。</summary>
         public static void Dispose(object target, bool flush)
         {
-            if (flush && target is Stream stream) stream.Flush();
             (target as IDisposable)?.Dispose();
         }
 
@@ -137,9 +134,14 @@ namespace Apewer
     {
 
         /// <summary>用系统关联的程序打开网址或文件；失败写入日志。</summary>
+        /// <remarks>Mono 在 Unix 上的 ShellExecute 打不开网址，交给桌面的 xdg-open（Debian 的 xdg-utils）。</remarks>
         public static Process StartProcess(string target)
         {
-            try { return Process.Start(new ProcessStartInfo(target) { UseShellExecute = true }); }
+            try
+            {
+                if (Environment.OSVersion.Platform == PlatformID.Unix) return Process.Start(new ProcessStartInfo("xdg-open", "\"" + target + "\"") { UseShellExecute = false });
+                return Process.Start(new ProcessStartInfo(target) { UseShellExecute = true });
+            }
             catch (Exception ex)
             {
                 Logger.Write("WindowsUtility", "StartProcess", target, ex.Message);

@@ -66,7 +66,7 @@ namespace BraviRio.Local
                     foreach (var file in files)
                     {
                         if (_disposed || CronAttribute.Breaking) break;
-                        // 失败的图片不再重试，直到程序重新启动。
+                        // 先记下时间：失败的图片在本次运行中不再重试。
                         last.Value = file.Time;
                         Upload(file.Path, file.Time);
                     }

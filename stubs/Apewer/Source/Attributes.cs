@@ -10,19 +10,13 @@ namespace Apewer.Source
     {
     }
 
-    /// <summary>标记写入数据库的属性。</summary>
+    /// <summary>标记写入数据库的属性；类型和长度由表定义。</summary>
     [AttributeUsage(AttributeTargets.Property, Inherited = false)]
     public sealed class ColumnAttribute : Attribute
     {
 
-        public ColumnType Type { get; }
-
-        public int Length { get; }
-
         public ColumnAttribute(ColumnType type, int length)
         {
-            Type = type;
-            Length = length;
         }
 
     }

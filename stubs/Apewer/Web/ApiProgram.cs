@@ -15,14 +15,10 @@ namespace Apewer.Web
     {
 
         public string Name { get; }
-        public string Caption { get; }
-        public string Description { get; }
 
         public ApiAttribute(string name, string caption, string description)
         {
             Name = name;
-            Caption = caption;
-            Description = description;
         }
 
     }
