@@ -30,19 +30,18 @@ namespace Apewer.Web
         /// <summary>请求正文作为 JSON。</summary>
         public Json Data => Json.From(Body);
 
-        /// <summary>依次从查询字符串、JSON 正文的顶层属性和表单正文中取参数。</summary>
+        /// <summary>依次从查询字符串和 JSON 正文的顶层属性中取参数。</summary>
         public string Parameter(string name)
         {
             var value = Field(Query, name);
             if (value != null) return value;
             var data = Data;
-            if (data) return data[name];
-            return Field(Body, name);
+            return data ? data[name] : null;
         }
 
-        static string Field(string form, string name)
+        static string Field(string query, string name)
         {
-            foreach (var pair in (form ?? "").TrimStart('?').Split('&'))
+            foreach (var pair in (query ?? "").TrimStart('?').Split('&'))
             {
                 var kv = pair.Split(new[] { '=' }, 2);
                 if (WebUtility.UrlDecode(kv[0]) == name) return kv.Length > 1 ? WebUtility.UrlDecode(kv[1]) : "";
