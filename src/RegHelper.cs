@@ -33,10 +33,12 @@ public class RegHelper
     {
         try
         {
-            var regkey = root.OpenSubKey(key, RegistryKeyPermissionCheck.ReadSubTree);
-            if (regkey.GetValueNames().Contains(name))
+            using (var regkey = root.OpenSubKey(key, RegistryKeyPermissionCheck.ReadSubTree))
             {
-                return regkey.GetValue(name, null) as string;
+                if (regkey.GetValueNames().Contains(name))
+                {
+                    return regkey.GetValue(name, null) as string;
+                }
             }
         }
         catch
@@ -56,17 +58,19 @@ public class RegHelper
     {
         try
         {
-            var regkey = root.OpenSubKey(key, RegistryKeyPermissionCheck.ReadWriteSubTree);
-            regkey.GetSubKeyNames();
-            if (string.IsNullOrEmpty(value))
+            using (var regkey = root.OpenSubKey(key, RegistryKeyPermissionCheck.ReadWriteSubTree))
             {
-                regkey.DeleteValue(name, true);
+                regkey.GetSubKeyNames();
+                if (string.IsNullOrEmpty(value))
+                {
+                    regkey.DeleteValue(name, true);
+                }
+                else
+                {
+                    regkey.SetValue(name, value, RegistryValueKind.String);
+                }
+                return null;
             }
-            else
-            {
-                regkey.SetValue(name, value, RegistryValueKind.String);
-            }
-            return null;
         }
         catch (Exception ex)
         {
@@ -78,9 +82,9 @@ public class RegHelper
     /// 获取开机启动的程序路径。
     /// </summary>
     /// <param name="name">应用程序名称。</param>
-    public static void GetRun(string name)
+    public static string GetRun(string name)
     {
-        Get(CurrentUser, Run, name);
+        return Get(CurrentUser, Run, name);
     }
 
     /// <summary>
@@ -88,12 +92,15 @@ public class RegHelper
     /// </summary>
     /// <param name="name">程序名。</param>
     /// <param name="command">程序路径。若为空白文本则取消该程序的开机启动。</param>
-    public static void SetRun(string name, string command)
+    /// <returns>若出现错误，则返回详细的错误文字；若执行成功，则返回 Null。</returns>
+    public static string SetRun(string name, string command)
     {
-        if (Get(CurrentUser, Run, name) != command)
+        // 未设置与空白文本相同，无需删除。
+        if ((Get(CurrentUser, Run, name) ?? "") != command)
         {
-            Set(CurrentUser, Run, name, command);
+            return Set(CurrentUser, Run, name, command);
         }
+        return null;
     }
 
     /// <summary>

@@ -78,9 +78,15 @@ namespace BraviRio.Tests
         public string Root { get; } = Mes.TempDir();
         readonly Process _process;
 
-        public Ftp()
+        // 本地化的服务器：拒绝建目录，答复“目录不存在”。
+        const string RefuseMkd = "import sys\nfrom pyftpdlib import authorizers, handlers, servers\nclass Handler(handlers.FTPHandler):\n    def ftp_MKD(self, path): self.respond('550 目录不存在。')\nHandler.authorizer = authorizers.DummyAuthorizer()\nHandler.authorizer.add_anonymous(sys.argv[2], perm='elradfmw')\nservers.FTPServer(('', int(sys.argv[1])), Handler).serve_forever()\n";
+
+        public Ftp(bool refuseMkd = false)
         {
-            _process = Process.Start(new ProcessStartInfo("/usr/bin/python3", $"-m pyftpdlib -p {Port} -w -d {Root}") { UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true });
+            var script = Root + ".py";
+            if (refuseMkd) System.IO.File.WriteAllText(script, RefuseMkd);
+            var arguments = refuseMkd ? $"{script} {Port} {Root}" : $"-m pyftpdlib -p {Port} -w -d {Root}";
+            _process = Process.Start(new ProcessStartInfo("/usr/bin/python3", arguments) { UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true });
             _process.ErrorDataReceived += (s, e) => { };
             _process.BeginErrorReadLine();
             Mes.Wait(() => { try { using (new System.Net.Sockets.TcpClient("localhost", Port)) return true; } catch { return false; } });

@@ -93,6 +93,7 @@ namespace BraviRio.Tests
         {
             var instance = Station("T-LAST", "/nonexistent");
             var db = new L8DB(instance);
+            Assert.Null(db.GetLastRunTime());
             Mes.Scalar("insert into iv_hist(serial_nbr, wks_id, wks_visit_date) values('S1', 'T-LAST', '2026-01-02 03:04:05'), ('S2', 'T-LAST', '2025-01-01 00:00:00')");
             Assert.Equal(new DateTime(2025, 1, 1), db.GetLastRunTime().Value);
 
@@ -143,6 +144,18 @@ namespace BraviRio.Tests
         }
 
         [Fact]
+        public void FtpClientReportsFolderItCannotCreate()
+        {
+            using (new Ftp(refuseMkd: true))
+            {
+                var client = new FtpClient("localhost:" + Ftp.Port, null, null);
+                Assert.False(client.DirectoryExists("T-NODIR/day"));
+                var error = Assert.Throws<Exception>(() => client.Upload("T-NODIR/day/N1.jpg", new byte[] { 1 }));
+                Assert.StartsWith("远程目录【T-NODIR/day】不存在且无法创建。", error.Message);
+            }
+        }
+
+        [Fact]
         public void PayloadSkipsUnmappedPackedAndUnreachableImages()
         {
             var dir = Mes.TempDir();
@@ -182,11 +195,53 @@ namespace BraviRio.Tests
                 Mes.Wait(() => !form().Visible);
                 payload.Dispose();
                 Mes.Wait(() => form().IsDisposed);
+
+                // 用系统关闭键关掉的监视窗可以再次打开。
+                Func<System.Windows.Forms.Form> monitor = () => (System.Windows.Forms.Form)typeof(MonitorForm).GetField("_monitor", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+                Exception error = null;
+                var shown = new System.Threading.ManualResetEventSlim();
+                WinTray.Instance.FormBeginInvoke(() =>
+                {
+                    try { MonitorForm.ShowForm(); monitor().Close(); MonitorForm.ShowForm(); }
+                    catch (Exception ex) { error = ex; }
+                    shown.Set();
+                });
+                Assert.True(shown.Wait(10000));
+                Assert.Null(error);
+                Assert.True(monitor().Visible);
+                WinTray.Instance.FormBeginInvoke(() => monitor().Close());
             }
             finally
             {
                 WinTray.Instance.Exit();
                 WinTray.Instance = null;
+            }
+        }
+
+        [Fact]
+        public void CronRestartReloadsInstances()
+        {
+            Mes.Station("T-RST1", "localhost:2121", "");
+            Mes.Station("T-RST2", "localhost:2121", "");
+            var path = Path.Combine(RuntimeUtility.ApplicationPath, "Config.json");
+            Action<string> configure = wksId => File.WriteAllText(path, "{\"server\":{\"dataBase\":\"" + Mes.Address + "\"},\"instances\":[{\"enabled\":true,\"wksId\":\"" + wksId + "\",\"database\":\"" + Mes.Address + "\",\"imageDir\":\"/nonexistent\"}]}");
+            var payloads = (System.Collections.Generic.List<Payload>)typeof(Cron).GetField("_payloads", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            var instance = typeof(Payload).GetField("_instance", BindingFlags.NonPublic | BindingFlags.Instance);
+            Func<string> running = () => string.Join(",", payloads.ToArray().Where(x => x != null).Select(x => ((Instance)instance.GetValue(x)).WksId));
+            configure("T-RST1");
+            try
+            {
+                // 与登录后一样由 CronAttribute 启动同步器。
+                CronAttribute.Start();
+                Mes.Wait(() => running() == "T-RST1");
+                configure("T-RST2");
+                Cron.Restart();
+                Mes.Wait(() => running() == "T-RST2");
+            }
+            finally
+            {
+                Cron.Stop();
+                File.Delete(path);
             }
         }
 

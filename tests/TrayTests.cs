@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -59,6 +60,13 @@ namespace BraviRio.Tests
                 // 语言立即切换为英文。
                 Assert.Equal("error:Username is required.", Status(App.Api("/api/Login", "{\"username\":\"\",\"password\":\"x\"}")));
                 app.Exit();
+
+                // 无法解析的配置文件保持原样：提示后退出。
+                File.WriteAllText(Path.Combine(app.Dir, "Config.json"), "{\"instances\":[");
+                app.Start();
+                Assert.True(app.Process.WaitForExit(15000), "the program did not exit");
+                Assert.Equal("{\"instances\":[", app.File("Config.json"));
+                Assert.Contains("配置文件无效。", app.Log);
             }
         }
 
@@ -91,13 +99,20 @@ namespace BraviRio.Tests
                 Assert.Null(App.Api("/api/Online")["data"]["serverLogged"].ToObject<object>());
 
                 Assert.Equal("ok:", Status(App.Api("/api/Login", "{\"username\":\"tester\",\"password\":\"secret\",\"autologin\":true}")));
-                Assert.Equal("c2VjcmV0", (string)JObject.Parse(app.File("Login.json"))["password"]);
+                // 密码加密保存，不能由 Base64 还原。
+                Assert.DoesNotContain("secret", System.Text.Encoding.UTF8.GetString(Convert.FromBase64String((string)JObject.Parse(app.File("Login.json"))["password"])));
                 app.Exit();
 
                 // 重新启动时自动登录。
                 app.Start();
                 Mes.Wait(() => app.Log.Contains("已自动登录。"));
                 Assert.NotNull(App.Api("/api/Online")["data"]["serverLogged"].ToObject<object>());
+                app.Exit();
+
+                // 以前只以 Base64 保存的密码照旧自动登录。
+                File.WriteAllText(Path.Combine(app.Dir, "Login.json"), "{\"username\":\"tester\",\"password\":\"c2VjcmV0\"}");
+                app.Start();
+                Mes.Wait(() => app.Log.Split('\n').Count(x => x.Contains("已自动登录。")) == 2);
                 app.Exit();
 
                 // 密码已改变：自动登录失败并打开登录页面。

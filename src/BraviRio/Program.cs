@@ -178,7 +178,7 @@ namespace BraviRio
         {
             if (Server != null) return;
             var config = Local.Config.LoadConfig();
-            if (config.Server == null) throw new Exception(Local.Lang.T("配置文件中缺少服务端信息。"));
+            if (config?.Server == null) throw new Exception(Local.Lang.T("配置文件中缺少服务端信息。"));
             var type = GetFetchingType(typeof(BraviRio.Local.IServer), config.Server.Type);
             if (type == null) { type = typeof(BraviRio.Local.L8DB); Logger.Write("Sync", "RunServer", $"{type.Name}", $"未找到类型【{config.Server.Type}】，已选择默认类型。"); }
             else { Logger.Write("Sync", "RunServer", $"{type.Name}", $"已选择指定的类型。"); }

@@ -1,4 +1,5 @@
 using System;
+using System.Security.Cryptography;
 using Apewer;
 
 
@@ -19,6 +20,9 @@ namespace BraviRio.Local
             {
                 var text = Json.From(StorageUtility.ReadFile(path).Text()).Object<ConfigFile>();
                 if (text != null) { _config = text; return text; }
+
+                // 无法解析时保留原文件，不以空配置覆盖。
+                return null;
             }
 
             IsFirstRun = true;
@@ -42,7 +46,8 @@ namespace BraviRio.Local
         {
             if (password.NotEmpty())
             {
-                password = password.Bytes().Base64();
+                // 以当前用户的 DPAPI 加密，只有同一用户能解密。
+                password = ProtectedData.Protect(password.Bytes(), null, DataProtectionScope.CurrentUser).Base64();
             }
             var json = Json.NewObject();
             json["username"] = username ?? "";
@@ -59,7 +64,9 @@ namespace BraviRio.Local
                 password = json["password"] ?? "";
                 if (password.NotEmpty())
                 {
-                    password = password.Base64().Text();
+                    // 以前的版本只以 Base64 保存，照旧读取。
+                    try { password = ProtectedData.Unprotect(password.Base64(), null, DataProtectionScope.CurrentUser).Text(); }
+                    catch { password = password.Base64().Text(); }
                 }
                 return username.NotEmpty() && password.NotEmpty();
             }

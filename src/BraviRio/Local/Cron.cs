@@ -28,6 +28,7 @@ namespace BraviRio.Local
 
         public Cron()
         {
+            _cron = this;
             _started = true;
             _stopped = false;
             while (true)
@@ -52,11 +53,13 @@ namespace BraviRio.Local
                     break;
                 }
 
-                // 重启。
+                // 重启：先停止已启动的实例。
+                StopInstances();
                 PendingRestart = false;
 
                 // 得到配置。
                 var config = Config.LoadConfig();
+                if (config == null) throw new Exception(Lang.T("配置文件无效。"));
                 var instances = config.Instances;
                 if (instances.Length > 0) StartInstances(instances);
                 while (!_stopped && !CronAttribute.Breaking && !PendingRestart)

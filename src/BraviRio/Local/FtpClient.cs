@@ -54,8 +54,9 @@ namespace BraviRio.Local
                         var errText = (dirCheck.LastError ?? "").ToLower();
                         // These substrings are matched against LastError to decide between a
                         // name-conflict message and a plain not-created message. The Chinese terms
-                        // match replies from localised servers.
-                        if (errText.Contains("file exists") || errText.Contains("exists") || errText.Contains("已存在") || errText.Contains("存在"))
+                        // match replies from localised servers; "不存在" and "not exist" are not a
+                        // conflict.
+                        if ((errText.Contains("file exists") || errText.Contains("exists") || errText.Contains("已存在") || errText.Contains("存在")) && !errText.Contains("不存在") && !errText.Contains("not exist"))
                             throw new Exception(Lang.T("远程路径冲突：路径段可能被同名文件占用，无法创建目录【{0}】。请检查 FTP 并移除冲突的文件或修改上传路径。FTP 最后错误: {1}", remoteDir, dirCheck.LastError));
 
                         throw new Exception(Lang.T("远程目录【{0}】不存在且无法创建。FTP 最后错误: {1}", remoteDir, dirCheck.LastError));
@@ -267,7 +268,7 @@ namespace BraviRio.Local
                                             // DirectoryExistsWithDetail; see there. Here the
                                             // message text is checked even when the server sent no
                                             // response.
-                                            if (desclower.IndexOf("already exists") >= 0 || desclower.IndexOf("file exists") >= 0 || desclower.Contains("exists") || desclower.Contains("已存在") || desclower.Contains("存在"))
+                                            if ((desclower.IndexOf("already exists") >= 0 || desclower.IndexOf("file exists") >= 0 || desclower.Contains("exists") || desclower.Contains("已存在") || desclower.Contains("存在")) && !desclower.Contains("不存在") && !desclower.Contains("not exist"))
                                             {
                                                 current = current + "/" + escaped;
                                                 created = true;
@@ -300,7 +301,7 @@ namespace BraviRio.Local
                                                 var resp2 = ex2.Response as FtpWebResponse;
                                                 var desc2 = resp2?.StatusDescription ?? ex2.Message ?? "";
                                                 var desclower2 = desc2.ToLower();
-                                                if (desclower2.IndexOf("already exists") >= 0 || desclower2.IndexOf("file exists") >= 0 || desclower2.Contains("exists") || desclower2.Contains("已存在") || desclower2.Contains("存在"))
+                                                if ((desclower2.IndexOf("already exists") >= 0 || desclower2.IndexOf("file exists") >= 0 || desclower2.Contains("exists") || desclower2.Contains("已存在") || desclower2.Contains("存在")) && !desclower2.Contains("不存在") && !desclower2.Contains("not exist"))
                                                 {
                                                     current = current + "/" + orig;
                                                     created = true;
@@ -474,8 +475,9 @@ namespace BraviRio.Local
                                 // "exists" also matches "already exists" and "file exists", and
                                 // "存在" matches "已存在", so the first test in each pair only narrows
                                 // the check. Any reply containing these words is taken as the
-                                // folder now being present, and the walk goes on under that name.
-                                if (desc.Contains("already exists") || desc.Contains("file exists") || desc.Contains("exists") || desc.Contains("已存在") || desc.Contains("存在"))
+                                // folder now being present, and the walk goes on under that name,
+                                // unless it says the folder does not exist ("不存在", "not exist").
+                                if ((desc.Contains("already exists") || desc.Contains("file exists") || desc.Contains("exists") || desc.Contains("已存在") || desc.Contains("存在")) && !desc.Contains("不存在") && !desc.Contains("not exist"))
                                 {
                                     current = current + "/" + escaped;
                                     created = true;
@@ -505,7 +507,7 @@ namespace BraviRio.Local
                                     lastError = CaptureFtpError(ex2);
                                     var resp2 = ex2.Response as FtpWebResponse;
                                     var desc2 = (resp2?.StatusDescription ?? "").ToLower();
-                                    if (desc2.Contains("already exists") || desc2.Contains("file exists") || desc2.Contains("exists") || desc2.Contains("已存在") || desc2.Contains("存在"))
+                                    if ((desc2.Contains("already exists") || desc2.Contains("file exists") || desc2.Contains("exists") || desc2.Contains("已存在") || desc2.Contains("存在")) && !desc2.Contains("不存在") && !desc2.Contains("not exist"))
                                     {
                                         current = current + "/" + orig;
                                         created = true;

@@ -567,7 +567,8 @@ namespace BraviRio.Local
             Class<DateTime> time = GetWorkstationConfig().LAST_RUN_TIME.DateTime();
             if (time != null) return time;
             ELRecord el = LatestIV();
-            if (el != null) return new Class<DateTime>(el.wks_visit_date);
+            // 没有 iv_hist 记录时 LatestIV 返回各列为 null 的一行，没有访问时间。
+            if (el != null && el.wks_visit_date != default(DateTime)) return new Class<DateTime>(el.wks_visit_date);
             return null;
         }
         void SetLastRunTime(DateTime time)

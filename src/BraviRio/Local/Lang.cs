@@ -95,6 +95,7 @@ namespace BraviRio.Local
             { "打开登录界面", "Open Login Page" },
             { "配置编辑", "Edit Config" },
             { "配置文件无效。", "Invalid config file." },
+            { "设置开机启动失败：{0}", "Failed to set auto start: {0}" },
             { "配置文件中未提供服务端信息。", "No server info found in the config file." },
             { "自动登录失败：{0}", "Auto login failed: {0}" },
             { "已自动登录。", "Auto login succeeded." },

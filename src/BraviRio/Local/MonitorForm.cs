@@ -63,7 +63,8 @@ namespace BraviRio.Local
 
         public static void ShowForm()
         {
-            if (_monitor == null)
+            // 关闭后的窗体已释放，需重新创建。
+            if (_monitor == null || _monitor.IsDisposed)
             {
                 _monitor = new MonitorForm(new Instance());
                 _monitor.Show();
@@ -339,7 +340,7 @@ namespace BraviRio.Local
                     base.WndProc(ref m);
                     if (Resizeable)
                     {
-                        Point pos = new Point((int)m.LParam & 0xFFFF, ((int)m.LParam >> 16) & 0xFFFF);
+                        Point pos = new Point((short)((int)m.LParam & 0xFFFF), (short)(((int)m.LParam >> 16) & 0xFFFF));
                         pos = PointToClient(pos);
                         if (pos.X <= 5)
                         {

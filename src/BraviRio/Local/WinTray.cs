@@ -179,8 +179,8 @@ namespace BraviRio.Local
             {
                 int port = Config.WebPort;
                 string loginHtmlUrlPattern = $"localhost:{port}/login.html";
-                var searcher = new ManagementObjectSearcher("SELECT ProcessId, CommandLine FROM Win32_Process");
-                var processes = searcher.Get();
+                using (var searcher = new ManagementObjectSearcher("SELECT ProcessId, CommandLine FROM Win32_Process"))
+                using (var processes = searcher.Get())
                 foreach (ManagementObject mo in processes)
                 {
                     try
@@ -190,8 +190,9 @@ namespace BraviRio.Local
                         string cmd = cmdObj.ToString();
                         if (string.IsNullOrWhiteSpace(cmd)) continue;
 
+                        // 只关闭本程序的登录页面：Web 服务器上的，或服务器无法访问时打开的本地文件。
                         if (cmd.IndexOf(loginHtmlUrlPattern, StringComparison.OrdinalIgnoreCase) < 0 &&
-                            cmd.IndexOf("login.html", StringComparison.OrdinalIgnoreCase) < 0) continue;
+                            cmd.IndexOf(Path.Combine(RuntimeUtility.ApplicationPath, "Web", "login.html"), StringComparison.OrdinalIgnoreCase) < 0) continue;
 
                         var pidObj = mo["ProcessId"];
                         if (pidObj == null) continue;
@@ -220,6 +221,7 @@ namespace BraviRio.Local
                         catch { }
                     }
                     catch { }
+                    finally { mo.Dispose(); }
                 }
             }
             catch (Exception ex)
@@ -242,7 +244,12 @@ namespace BraviRio.Local
             Logger.Write("WinTray", "SetAutorun", enabled);
             var applicationName = Process.GetCurrentProcess().ProcessName;
             var executablePath = RuntimeUtility.ExecutablePath;
-            RegHelper.SetRun(applicationName, enabled ? executablePath : "");
+            var error = RegHelper.SetRun(applicationName, enabled ? executablePath : "");
+            if (error.NotEmpty())
+            {
+                Logger.Write("WinTray", "SetAutorun", "Error", error);
+                _tray?.ShowTip(Lang.T("设置开机启动失败：{0}", error));
+            }
         }
 
     }
