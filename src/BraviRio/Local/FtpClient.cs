@@ -10,14 +10,14 @@ namespace BraviRio.Local
     public class FtpClient
     {
         public string Host { get; }
-        public string Yonghuming { get; set; }
-        public string Mima { get; set; }
+        public string Username { get; set; }
+        public string Password { get; set; }
 
         public FtpClient(string host, string username, string password)
         {
             Host = host;
-            Yonghuming = username;
-            Mima = password;
+            Username = username;
+            Password = password;
         }
 
         public void Upload(string remotePath, string localPath)
@@ -71,7 +71,7 @@ namespace BraviRio.Local
             request.Method = "STOR";
             // With no user name the request logs in as anonymous with an empty password. A null
             // password counts as empty.
-            request.Credentials = !string.IsNullOrEmpty(Yonghuming) ? new NetworkCredential(Yonghuming, Mima ?? "") : new NetworkCredential("anonymous","");
+            request.Credentials = !string.IsNullOrEmpty(Username) ? new NetworkCredential(Username, Password ?? "") : new NetworkCredential("anonymous","");
             request.UseBinary = true;
             request.UsePassive = true;
             request.KeepAlive = false;
@@ -131,7 +131,7 @@ namespace BraviRio.Local
                 var segments = remotePath.Trim('/').Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
                 if (segments.Length == 0) return true; // 根目录
 
-                NetworkCredential credential = !string.IsNullOrEmpty(Yonghuming) ? new NetworkCredential(Yonghuming, Mima ?? "") : new NetworkCredential("anonymous","");
+                NetworkCredential credential = !string.IsNullOrEmpty(Username) ? new NetworkCredential(Username, Password ?? "") : new NetworkCredential("anonymous","");
 
                 string current = requestUri;
                 for (int i = 0; i < segments.Length; i++)
@@ -360,7 +360,7 @@ namespace BraviRio.Local
                 var segments = remotePath.Trim('/').Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
                 if (segments.Length == 0) return new DirCheckResult { Exists = true, LastError = string.Empty };
 
-                NetworkCredential credential = !string.IsNullOrEmpty(Yonghuming) ? new NetworkCredential(Yonghuming, Mima ?? "") : new NetworkCredential("anonymous","");
+                NetworkCredential credential = !string.IsNullOrEmpty(Username) ? new NetworkCredential(Username, Password ?? "") : new NetworkCredential("anonymous","");
 
                 string current = requestUri;
                 for (int i = 0; i < segments.Length; i++)
@@ -575,7 +575,7 @@ namespace BraviRio.Local
             {
                 var request = (FtpWebRequest)WebRequest.Create(requestUri);
                 request.Method = WebRequestMethods.Ftp.GetFileSize;
-                request.Credentials = !string.IsNullOrEmpty(Yonghuming) ? new NetworkCredential(Yonghuming, Mima ?? "") : new NetworkCredential("anonymous","");
+                request.Credentials = !string.IsNullOrEmpty(Username) ? new NetworkCredential(Username, Password ?? "") : new NetworkCredential("anonymous","");
                 request.UseBinary = true;
                 request.UsePassive = true;
                 request.KeepAlive = false;
