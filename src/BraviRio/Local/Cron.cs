@@ -68,34 +68,34 @@ namespace BraviRio.Local
                 }
             }
         }
-        public void StartInstances(Instance[] instance)
+        public void StartInstances(Instance[] instances)
         {
             var menu = new List<Win.MenuItem>();
-            foreach (var str in instance)
+            foreach (var instance in instances)
             {
-                if (str.Enabled)
+                if (instance.Enabled)
                 {
                     try
                     {
-                        _server = new L8DB(str);
+                        _server = new L8DB(instance);
                         var wksconfig = _server.GetWorkstationConfig();
-                        str.BACKUP_DIR = wksconfig.BACKUP_DIR;
-                        str.FTP_SERVER = wksconfig.FTP_SERVER;
-                        str.LAST_RUN_TIME = wksconfig.LAST_RUN_TIME;
-                        str.PIC_TYPE = wksconfig.PIC_TYPE;
-                        str.WKS_TYPE = wksconfig.WKS_TYPE;
+                        instance.BACKUP_DIR = wksconfig.BACKUP_DIR;
+                        instance.FTP_SERVER = wksconfig.FTP_SERVER;
+                        instance.LAST_RUN_TIME = wksconfig.LAST_RUN_TIME;
+                        instance.PIC_TYPE = wksconfig.PIC_TYPE;
+                        instance.WKS_TYPE = wksconfig.WKS_TYPE;
                     }
                     catch (Exception e)
                     {
                         Logger.Write("Cron", "StartInstances", "Load Instance Config Failed", e.Message);
                         continue;
                     }
-                    var payload = Start(str);
+                    var payload = Start(instance);
                     if (payload != null)
                     {
                         _payloads.Add(payload);
-                        menu.Add(new Win.MenuItem(Lang.T("显示{0}界面", str.WksId), MenuShowPayloadFloatForm) { Data = payload });
-                        menu.Add(new Win.MenuItem(Lang.T("关闭{0}界面", str.WksId), MenuHidePayloadFloatForm) { Data = payload });
+                        menu.Add(new Win.MenuItem(Lang.T("显示{0}界面", instance.WksId), MenuShowPayloadFloatForm) { Data = payload });
+                        menu.Add(new Win.MenuItem(Lang.T("关闭{0}界面", instance.WksId), MenuHidePayloadFloatForm) { Data = payload });
                         try { payload.ShowFloatForm(); }
                         catch { /* 悬浮窗可能会在此时违法关闭。 */ }
                     }
