@@ -7,7 +7,6 @@ using System.Management;
 using System.Net;
 using Apewer;
 using Apewer.WinForm;
-using BraviRio.Local;
 
 namespace BraviRio.Local
 {
@@ -23,25 +22,25 @@ namespace BraviRio.Local
         /// <summary>
         /// 生成菜单目录。
         /// </summary>
-        private static MenuItem[] GenerateMenu(BraviRio.Local.ConfigFile config = null)
+        private static MenuItem[] GenerateMenu(ConfigFile config = null)
         {
 
-            var SubMenu2 = new List<MenuItem>();
-            SubMenu2.Add(new MenuItem(Lang.T("清理内存"), x => { GC.Collect(); }));
-            SubMenu2.Add(new MenuItem(Lang.T("打开日志监控"), x => { OpenLogMonitor(); }));
-            var SubMenu3 = new List<MenuItem>();
-            SubMenu3.Add(new MenuItem(Lang.T("配置"), x => { OpenSetup(); }));
-            SubMenu3.Add(new MenuItem(Lang.T("设置开机启动"), x => { SetAutorun(true); }));
-            SubMenu3.Add(new MenuItem(Lang.T("取消开机启动"), x => { SetAutorun(false); }));
+            var toolMenus = new List<MenuItem>();
+            toolMenus.Add(new MenuItem(Lang.T("清理内存"), x => { GC.Collect(); }));
+            toolMenus.Add(new MenuItem(Lang.T("打开日志监控"), x => { OpenLogMonitor(); }));
+            var optionMenus = new List<MenuItem>();
+            optionMenus.Add(new MenuItem(Lang.T("配置"), x => { OpenSetup(); }));
+            optionMenus.Add(new MenuItem(Lang.T("设置开机启动"), x => { SetAutorun(true); }));
+            optionMenus.Add(new MenuItem(Lang.T("取消开机启动"), x => { SetAutorun(false); }));
             var menus = new List<MenuItem>();
             menus.Add(new MenuItem(Lang.T("打开悬浮窗"), x => { ShowMonitor(); }));
             menus.Add(new MenuItem(Lang.T("关闭悬浮窗"), x => { CloseMonitor(); }));
             menus.Add(new MenuItem("", null));
             menus.Add(new MenuItem(Lang.T("工具"), null));
-            menus.AddRange(SubMenu2);
+            menus.AddRange(toolMenus);
             menus.Add(new MenuItem("", null));
             menus.Add(new MenuItem(Lang.T("选项"), null));
-            menus.AddRange(SubMenu3);
+            menus.AddRange(optionMenus);
             menus.Add(new MenuItem("", null));
             menus.Add(new MenuItem(Lang.T("注销"), x => { Logout(); }));
             menus.Add(new MenuItem(Lang.T("退出"), x => { Exit(); }));
