@@ -150,9 +150,9 @@ namespace BraviRio.Local
             {
                 Opacity = WindowOpacity;
                 Adjust();
-                MouseDown += (m, p) => { FormsUtility.MoveForm(this); };
-                Resize += (x, @as) => Adjust();
-                Deactivate += (by, cx) =>
+                MouseDown += (s, e) => { FormsUtility.MoveForm(this); };
+                Resize += (s, e) => Adjust();
+                Deactivate += (s, e) =>
                 {
                     TopMost = false;
                     TopMost = true;
