@@ -1,11 +1,9 @@
 using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
-using System.Drawing.Imaging;
 using System.Drawing.Text;
 using System.Windows.Forms;
 
-using SD = System.Drawing;
 using Apewer;
 using Apewer.Surface;
 using System.Runtime.InteropServices;
