@@ -206,7 +206,7 @@ namespace BraviRio.Local
                             sizeReq.UseBinary = true;
                             sizeReq.UsePassive = true;
                             sizeReq.KeepAlive = false;
-                            using ((FtpWebResponse)sizeReq.GetResponse()) { }
+                            using (sizeReq.GetResponse()) { }
                             // 文件存在，说明这不是一个目录
                             try { Apewer.Logger.Write("FtpClient", "Host = " + this.Host, "DirectoryExists", "Path=" + current + ", ListError=IsFile"); } catch { }
                             return false;
@@ -240,8 +240,8 @@ namespace BraviRio.Local
                                 }
 
                                 // 使用指数退避重试创建，减少瞬态竞争或锁引起的故障
-                                var maxAttempts = new[] { 100, 300, 1000 };
-                                for (int attempt = 0; attempt < maxAttempts.Length; attempt++)
+                                var retryDelays = new[] { 100, 300, 1000 };
+                                for (int attempt = 0; attempt < retryDelays.Length; attempt++)
                                 {
                                     try
                                     {
@@ -251,7 +251,7 @@ namespace BraviRio.Local
                                         mkReq.UseBinary = true;
                                         mkReq.UsePassive = true;
                                         mkReq.KeepAlive = false;
-                                        using ((FtpWebResponse)mkReq.GetResponse()) { }
+                                        using (mkReq.GetResponse()) { }
                                         current = current + "/" + escaped;
                                         created = true;
                                         break;
@@ -289,7 +289,7 @@ namespace BraviRio.Local
                                             mkReq2.UseBinary = true;
                                             mkReq2.UsePassive = true;
                                             mkReq2.KeepAlive = false;
-                                            using ((FtpWebResponse)mkReq2.GetResponse()) { }
+                                            using (mkReq2.GetResponse()) { }
                                             current = current + "/" + orig;
                                             created = true;
                                             break;
@@ -315,7 +315,7 @@ namespace BraviRio.Local
                                             catch { }
                                         }
                                     }
-                                    try { System.Threading.Thread.Sleep(maxAttempts[attempt]); } catch { }
+                                    try { System.Threading.Thread.Sleep(retryDelays[attempt]); } catch { }
                                 }
                             }
 
@@ -443,8 +443,8 @@ namespace BraviRio.Local
                         }
 
                         // 使用指数退避重试创建多次
-                        var maxAttempts = new[] { 100, 300, 1000 };
-                        for (int attempt = 0; attempt < maxAttempts.Length; attempt++)
+                        var retryDelays = new[] { 100, 300, 1000 };
+                        for (int attempt = 0; attempt < retryDelays.Length; attempt++)
                         {
                             try
                             {
@@ -454,7 +454,7 @@ namespace BraviRio.Local
                                 mkReq.UseBinary = true;
                                 mkReq.UsePassive = true;
                                 mkReq.KeepAlive = false;
-                                using ((FtpWebResponse)mkReq.GetResponse()) { }
+                                using (mkReq.GetResponse()) { }
                                 current = current + "/" + escaped;
                                 created = true;
                                 break;
@@ -497,7 +497,7 @@ namespace BraviRio.Local
                                     mkReq2.UseBinary = true;
                                     mkReq2.UsePassive = true;
                                     mkReq2.KeepAlive = false;
-                                    using ((FtpWebResponse)mkReq2.GetResponse()) { }
+                                    using (mkReq2.GetResponse()) { }
                                     current = current + "/" + orig;
                                     created = true;
                                     break;
@@ -515,7 +515,7 @@ namespace BraviRio.Local
                                     }
                                 }
                             }
-                            try { System.Threading.Thread.Sleep(maxAttempts[attempt]); } catch { }
+                            try { System.Threading.Thread.Sleep(retryDelays[attempt]); } catch { }
                         }
                     }
 
@@ -580,7 +580,7 @@ namespace BraviRio.Local
                 request.UsePassive = true;
                 request.KeepAlive = false;
 
-                using ((FtpWebResponse)request.GetResponse()) { }
+                using (request.GetResponse()) { }
                 return true; // 文件存在
             }
             catch (System.Net.WebException exf)
@@ -588,7 +588,6 @@ namespace BraviRio.Local
                 var resp = exf.Response as FtpWebResponse;
                 if (resp != null)
                 {
-                    var status = resp.StatusCode;
                     return false;
                 }
 
