@@ -18,8 +18,8 @@ namespace BraviRio.Local
             var path = StorageUtility.CombinePath(RuntimeUtility.ApplicationPath, "Config.json");
             if (StorageUtility.FileExists(path))
             {
-                var text = Json.From(StorageUtility.ReadFile(path).Text()).Object<ConfigFile>();
-                if (text != null) { _config = text; return text; }
+                var config = Json.From(StorageUtility.ReadFile(path).Text()).Object<ConfigFile>();
+                if (config != null) { _config = config; return config; }
 
                 // 无法解析时保留原文件，不以空配置覆盖。
                 return null;
