@@ -179,8 +179,8 @@ namespace BraviRio
             var config = Local.Config.LoadConfig();
             if (config?.Server == null) throw new Exception(Local.Lang.T("配置文件中缺少服务端信息。"));
             var type = GetFetchingType(typeof(BraviRio.Local.IServer), config.Server.Type);
-            if (type == null) { type = typeof(BraviRio.Local.L8DB); Logger.Write("Sync", "RunServer", $"{type.Name}", $"未找到类型【{config.Server.Type}】，已选择默认类型。"); }
-            else { Logger.Write("Sync", "RunServer", $"{type.Name}", $"已选择指定的类型。"); }
+            if (type == null) { type = typeof(BraviRio.Local.L8DB); Logger.Write("Sync", "RunServer", type.Name, $"未找到类型【{config.Server.Type}】，已选择默认类型。"); }
+            else { Logger.Write("Sync", "RunServer", type.Name, "已选择指定的类型。"); }
             var server = Activator.CreateInstance(type) as BraviRio.Local.IServer;
             try
             {
@@ -188,7 +188,7 @@ namespace BraviRio
             }
             catch (Exception ex)
             {
-                Logger.Write("Sync", "RunServer", $"{type.Name}", "初始化失败。", ex.GetType().Name, ex.Message);
+                Logger.Write("Sync", "RunServer", type.Name, "初始化失败。", ex.GetType().Name, ex.Message);
                 throw new Exception(Local.Lang.T("无法初始化服务端：{0}", ex.Message));
             }
             try
@@ -196,7 +196,7 @@ namespace BraviRio
                 // MesAPI 通过异常告知额外信息。
                 server.Login(username, password);
                 @operator = username;
-                Logger.Write("Sync", "RunServer", $"{type.Name}", $"登录【{username}】成功。");
+                Logger.Write("Sync", "RunServer", type.Name, $"登录【{username}】成功。");
 
                 // 向左下方托盘区域提示用户当前身份。
                 ShowTip(BraviRio.Local.Lang.T("登录【{0}】成功。", username), "BRAVIRIO");
@@ -207,7 +207,7 @@ namespace BraviRio
             }
             catch (Exception ex)
             {
-                Logger.Write("Sync", "RunServer", $"{type.Name}", $"登录【{username}】失败。", ex.GetType().Name, ex.Message);
+                Logger.Write("Sync", "RunServer", type.Name, $"登录【{username}】失败。", ex.GetType().Name, ex.Message);
                 throw new Exception(ex.Message);
             }
         }

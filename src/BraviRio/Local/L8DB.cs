@@ -153,8 +153,7 @@ namespace BraviRio.Local
                 {
                     // "X2" pads to two uppercase digits: byte 10 becomes "0A", byte 255 becomes
                     // "FF".
-                    string two_numbers = string.Format("{0:X2}", password_bytes[i]);
-                    hashedPassword += two_numbers;
+                    hashedPassword += string.Format("{0:X2}", password_bytes[i]);
                 }
                 return hashedPassword;
             }

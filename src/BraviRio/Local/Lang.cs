@@ -36,7 +36,7 @@ namespace BraviRio.Local
         }
 
         // 翻译键值对：中文 -> 英文。
-        static readonly System.Collections.Generic.Dictionary<string, string> _en = new System.Collections.Generic.Dictionary<string, string>
+        static readonly Dictionary<string, string> _en = new Dictionary<string, string>
         {
             { "未指定用户名。", "Username is required." },
             { "未指定密码。", "Password is required." },
