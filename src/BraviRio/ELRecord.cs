@@ -26,7 +26,7 @@ namespace BraviRio
         public DateTime wks_visit_date { get; set; }
 
         /// <summary>
-        /// 佣锚等级（EL Grade）。
+        /// EL 等级（EL Grade）。
         /// </summary>
         [ColumnAttribute(ColumnType.VARWCHAR, 191)]
         public string el_grade { get; set; }
@@ -38,19 +38,19 @@ namespace BraviRio
         public string process_code { get; set; }
 
         /// <summary>
-        /// 佣锚链接地址（EL Path）。
+        /// EL 图片链接地址（EL Path）。
         /// </summary>
         [ColumnAttribute(ColumnType.VARWCHAR, 191)]
         public string el_path { get; set; }
 
         /// <summary>
-        /// 佣锚上传人用户名（operator）。
+        /// EL 上传人用户名（operator）。
         /// </summary>
         [ColumnAttribute(ColumnType.VARWCHAR, 191)]
         public string @operator { get; set; }
 
         /// <summary>
-        /// 电压等级（Power Grade）。
+        /// 功率等级（Power Grade）。
         /// </summary>
         public string power_grade { get; set; }
 
