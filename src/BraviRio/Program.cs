@@ -12,7 +12,7 @@ namespace BraviRio
     internal class Program : Apewer.Web.ApiProgram
     {
 
-        public static BraviRio.Local.IServer Server { get; private set; }
+        public static Local.IServer Server { get; private set; }
 
         public static string @operator { get; private set; }
 
@@ -30,9 +30,9 @@ namespace BraviRio
             if (menuItems != null) list.AddRange(menuItems);
             list.Add(null);
             list.Add(new MenuItem(Local.Lang.T("版本：{0}", Assembly.GetEntryAssembly().GetName().Version)));
-            list.Add(new MenuItem(Local.Lang.T("设置开机启动"), x => { BraviRio.Local.WinTray.SetAutorun(true); }));
-            list.Add(new MenuItem(Local.Lang.T("取消开机启动"), x => { BraviRio.Local.WinTray.SetAutorun(false); }));
-            list.Add(new MenuItem(Local.Lang.T("打开登录界面"), x => { BraviRio.Local.WinTray.OpenLoginWeb(); }));
+            list.Add(new MenuItem(Local.Lang.T("设置开机启动"), x => { Local.WinTray.SetAutorun(true); }));
+            list.Add(new MenuItem(Local.Lang.T("取消开机启动"), x => { Local.WinTray.SetAutorun(false); }));
+            list.Add(new MenuItem(Local.Lang.T("打开登录界面"), x => { Local.WinTray.OpenLoginWeb(); }));
             list.Add(new MenuItem(Local.Lang.T("配置编辑"), x => { WindowsUtility.StartProcess($"http://localhost:{Local.Config.WebPort}/config-edit.html"); }));
             list.Add(new MenuItem(Local.Lang.T("注销"), x => { Logout(); }));
             list.Add(new MenuItem(Local.Lang.T("退出"), x => { Exit(); }));
@@ -62,7 +62,7 @@ namespace BraviRio
             Local.Config.SaveLogin(null, null);
             Server = null;
             @operator = null;
-            BraviRio.Local.WinTray.OpenLoginWeb();
+            Local.WinTray.OpenLoginWeb();
         }
 
         public static void ShowTip(string text, string title)
@@ -85,7 +85,7 @@ namespace BraviRio
                 Tray.Run(tray =>
                 {
                     Tray = tray;
-                    BraviRio.Local.WinTray.Instance = tray;
+                    Local.WinTray.Instance = tray;
                     tray.SetIcon(Tray.GetExeIcon());
                     SetTrayMenu();
 
@@ -95,13 +95,13 @@ namespace BraviRio
                     // 加载配置。
                     Local.Config.LoadConfig();
 
-                    if (!BraviRio.Local.Config.IsFirstRun)
+                    if (!Local.Config.IsFirstRun)
                     {
                         AutoLogin();
                     }
                     else
                     {
-                        BraviRio.Local.WinTray.OpenLoginWeb();
+                        Local.WinTray.OpenLoginWeb();
                     }
                     Logger.Write("Program", "Main", "已在托盘启动。");
                 });
@@ -125,14 +125,14 @@ namespace BraviRio
             if (config == null)
             {
                 Logger.Write("Sync", "Login", "配置文件无效。");
-                BraviRio.Local.WinTray.Instance.ShowTip(Local.Lang.T("配置文件无效。"));
+                Local.WinTray.Instance.ShowTip(Local.Lang.T("配置文件无效。"));
                 Exit();
                 return;
             }
             if (config.Server == null)
             {
                 Logger.Write("Sync", "Login", "配置文件中未提供服务端信息。");
-                BraviRio.Local.WinTray.Instance.ShowTip(Local.Lang.T("配置文件中未提供服务端信息。"));
+                Local.WinTray.Instance.ShowTip(Local.Lang.T("配置文件中未提供服务端信息。"));
                 Exit();
                 return;
             }
@@ -147,29 +147,29 @@ namespace BraviRio
                         {
                             Logger.Write("Sync", "Login", "开始尝试自动登录。", username);
                             try { RunServer(username, password); Logger.Write("Sync", "Login", "已自动登录。"); }
-                            catch (Exception ex) { Logger.Write("Sync", "Login", "自动登录失败。", ex.Message); BraviRio.Local.WinTray.Instance.ShowTip(Local.Lang.T("自动登录失败：{0}", ex.Message)); BraviRio.Local.WinTray.OpenLoginWeb(); return; }
+                            catch (Exception ex) { Logger.Write("Sync", "Login", "自动登录失败。", ex.Message); Local.WinTray.Instance.ShowTip(Local.Lang.T("自动登录失败：{0}", ex.Message)); Local.WinTray.OpenLoginWeb(); return; }
                         }
                         else
                         {
-                            BraviRio.Local.WinTray.OpenLoginWeb();
+                            Local.WinTray.OpenLoginWeb();
                             return;
                         }
                     }
                     break;
                 case "winform":
                 default:
-                    BraviRio.Local.WinTray.OpenLoginForm();
+                    Local.WinTray.OpenLoginForm();
                     return;
             }
 
             try
             {
                 CronAttribute.Start();
-                BraviRio.Local.WinTray.Instance.ShowTip(Local.Lang.T("已自动登录。"));
+                Local.WinTray.Instance.ShowTip(Local.Lang.T("已自动登录。"));
             }
             catch (Exception ex)
             {
-                BraviRio.Local.WinTray.Instance.ShowTip(Local.Lang.T("启动失败：{0}", ex.Message));
+                Local.WinTray.Instance.ShowTip(Local.Lang.T("启动失败：{0}", ex.Message));
             }
         }
 
@@ -178,10 +178,10 @@ namespace BraviRio
             if (Server != null) return;
             var config = Local.Config.LoadConfig();
             if (config?.Server == null) throw new Exception(Local.Lang.T("配置文件中缺少服务端信息。"));
-            var type = GetFetchingType(typeof(BraviRio.Local.IServer), config.Server.Type);
-            if (type == null) { type = typeof(BraviRio.Local.L8DB); Logger.Write("Sync", "RunServer", type.Name, $"未找到类型【{config.Server.Type}】，已选择默认类型。"); }
+            var type = GetFetchingType(typeof(Local.IServer), config.Server.Type);
+            if (type == null) { type = typeof(Local.L8DB); Logger.Write("Sync", "RunServer", type.Name, $"未找到类型【{config.Server.Type}】，已选择默认类型。"); }
             else { Logger.Write("Sync", "RunServer", type.Name, "已选择指定的类型。"); }
-            var server = Activator.CreateInstance(type) as BraviRio.Local.IServer;
+            var server = Activator.CreateInstance(type) as Local.IServer;
             try
             {
                 server.Init(config);
@@ -199,11 +199,11 @@ namespace BraviRio
                 Logger.Write("Sync", "RunServer", type.Name, $"登录【{username}】成功。");
 
                 // 向左下方托盘区域提示用户当前身份。
-                ShowTip(BraviRio.Local.Lang.T("登录【{0}】成功。", username), "BRAVIRIO");
+                ShowTip(Local.Lang.T("登录【{0}】成功。", username), "BRAVIRIO");
                 Server = server;
 
                 // 登录成功时隐藏登录页面
-                BraviRio.Local.WinTray.CloseLoginUI();
+                Local.WinTray.CloseLoginUI();
             }
             catch (Exception ex)
             {

@@ -37,17 +37,17 @@ namespace MesIV.Tray
             switch (icon)
             {
                 case "info":
-                    BraviRio.Local.WinTray.Instance.ShowTip(text, title, ToolTipIcon.Info);
+                    Local.WinTray.Instance.ShowTip(text, title, ToolTipIcon.Info);
                     break;
                 case "warn":
                 case "warning":
-                    BraviRio.Local.WinTray.Instance.ShowTip(text, title, ToolTipIcon.Warning);
+                    Local.WinTray.Instance.ShowTip(text, title, ToolTipIcon.Warning);
                     break;
                 case "error":
-                    BraviRio.Local.WinTray.Instance.ShowTip(text, title, ToolTipIcon.Error);
+                    Local.WinTray.Instance.ShowTip(text, title, ToolTipIcon.Error);
                     break;
                 default:
-                    BraviRio.Local.WinTray.Instance.ShowTip(text, title, ToolTipIcon.None);
+                    Local.WinTray.Instance.ShowTip(text, title, ToolTipIcon.None);
                     break;
             }
         }
@@ -63,7 +63,7 @@ namespace MesIV.Tray
                 {
                     if (title.NotEmpty()) dialog.Title = title;
                     dialog.Filter = "Access Database (*.mdb)|*.mdb";
-                    if (BraviRio.Local.WinTray.Instance.ShowDialog(dialog) != DialogResult.OK) return;
+                    if (Local.WinTray.Instance.ShowDialog(dialog) != DialogResult.OK) return;
                     var path = dialog.FileName;
                     return;
                 }
@@ -77,7 +77,7 @@ namespace MesIV.Tray
             var description = Request.Parameter("description");
             RuntimeUtility.InBackground(() =>
             {
-                BraviRio.Local.WinTray.Instance?.FormBeginInvoke(new Action(() =>
+                Local.WinTray.Instance?.FormBeginInvoke(new Action(() =>
                 {
                     using (var dialog = new FolderBrowserDialog())
                     {
@@ -93,7 +93,7 @@ namespace MesIV.Tray
         {
             return new
             {
-                types = CollectionUtility.Map(BraviRio.Program.EnumFetchingType(typeof(BraviRio.Local.IServer)), x => x.Name),
+                types = CollectionUtility.Map(BraviRio.Program.EnumFetchingType(typeof(Local.IServer)), x => x.Name),
             };
         }
 
