@@ -54,26 +54,20 @@ namespace MesIV.Tray
 
         public void SelectFile()
         {
-            var key = Request.Parameter("key");
             var title = Request.Parameter("title");
-            var description = Request.Parameter("description");
             RuntimeUtility.InBackground(() =>
             {
                 using (var dialog = new OpenFileDialog())
                 {
                     if (title.NotEmpty()) dialog.Title = title;
                     dialog.Filter = "Access Database (*.mdb)|*.mdb";
-                    if (Local.WinTray.Instance.ShowDialog(dialog) != DialogResult.OK) return;
-                    var path = dialog.FileName;
-                    return;
+                    Local.WinTray.Instance.ShowDialog(dialog);
                 }
             });
         }
 
         public void SelectDirectory()
         {
-            var key = Request.Parameter("key");
-            var title = Request.Parameter("title");
             var description = Request.Parameter("description");
             RuntimeUtility.InBackground(() =>
             {
@@ -82,8 +76,7 @@ namespace MesIV.Tray
                     using (var dialog = new FolderBrowserDialog())
                     {
                         if (description.NotEmpty()) dialog.Description = description;
-                        if (dialog.ShowDialog() != DialogResult.OK) return;
-                        var path = dialog.SelectedPath;
+                        dialog.ShowDialog();
                     }
                 }));
             });
