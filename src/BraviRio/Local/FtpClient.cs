@@ -322,7 +322,7 @@ namespace BraviRio.Local
                             if (!created)
                             {
                                 // 记录最终创建失败的诊断
-                                try { var ex2s = listEx.Response as FtpWebResponse; var serverMsg = ex2s != null ? string.Format("Status={0} {1}, Desc={2}", (int)ex2s.StatusCode, ex2s.StatusCode, ex2s.StatusDescription) : listEx.Message; Apewer.Logger.Write("FtpClient", "Host = " + this.Host, "DirectoryExists", "Path=" + current + ", ListError=" + serverMsg + ", MkError=CreateFailedAfterRetries"); } catch { }
+                                try { var listResp = listEx.Response as FtpWebResponse; var serverMsg = listResp != null ? string.Format("Status={0} {1}, Desc={2}", (int)listResp.StatusCode, listResp.StatusCode, listResp.StatusDescription) : listEx.Message; Apewer.Logger.Write("FtpClient", "Host = " + this.Host, "DirectoryExists", "Path=" + current + ", ListError=" + serverMsg + ", MkError=CreateFailedAfterRetries"); } catch { }
                                 return false;
                             }
                         }
